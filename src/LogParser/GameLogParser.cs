@@ -131,8 +131,8 @@ public class GameLogParser
     }
 
     /// <summary>
-    /// Walks back to the nearest '[' before the match, then returns the first timestamp found from
-    /// that point onward, which may lie in a later line if that bracket is not a timestamp.
+    /// Walks back to the start of the match's line, then returns the first timestamp found from
+    /// that point onward: the one the line begins with.
     /// </summary>
     private static string GetTimestamp(int index, string logContent, Regex timestampRegex)
     {
@@ -140,7 +140,7 @@ public class GameLogParser
         while (lineStart > 0)
         {
             lineStart--;
-            if (logContent[lineStart] == '[')
+            if (logContent[lineStart] == '\n')
             {
                 break;
             }

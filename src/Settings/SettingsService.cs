@@ -1,7 +1,6 @@
 using System.IO;
 using Agent.Dto;
 using HTTPProtocol.Models.Config;
-using HTTPProtocol.Models.Game;
 using HTTPProtocol.Models.Settings;
 
 namespace Agent.Modules.Settings;
@@ -152,7 +151,7 @@ public class SettingsService
     }
 
 
-    public bool SaveTalmetiaGlobalSettings(HTTPProtorol.Models.Config.TalmetiaGlobalSettings talmetiaGlobalSettings)
+    public bool SaveTalmetiaGlobalSettings(HTTPProtocol.Models.Config.TalmetiaGlobalSettings talmetiaGlobalSettings)
     {
         var path = Settings.Item().TalmetiaGlobalSettingsPath;
 

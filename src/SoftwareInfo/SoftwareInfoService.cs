@@ -287,7 +287,7 @@ public class SoftwareInfoService : IDisposable
                 // candidates the choice can vary.
                 foreach (var dir in subdirs)
                 {
-                    if (!dir.Contains("Engine", StringComparison.OrdinalIgnoreCase))
+                    if (!IOPath.GetFileName(dir).Contains("Engine", StringComparison.OrdinalIgnoreCase))
                     {
                         validDir = dir;
                         break;
@@ -535,11 +535,12 @@ public class SoftwareInfoService : IDisposable
 
     /// <summary>
     /// Returns false at once on an empty root or a missing drive, even after earlier roots were
-    /// created; otherwise the result reflects only the last root attempted.
+    /// created; otherwise true only when every root was created.
     /// </summary>
     public bool TryCreateFolder(List<string> rootPaths)
     {
         bool allCreated = false;
+        bool failed = false;
 
         foreach (var root in rootPaths)
         {
@@ -558,10 +559,10 @@ public class SoftwareInfoService : IDisposable
             catch (Exception ex)
             {
                 log.Error($"Failed to create directory: {ex.Message}");
-                allCreated = false;
+                failed = true;
             }
         }
-        return allCreated;
+        return allCreated && !failed;
     }
 
     #region IDisposable implementation

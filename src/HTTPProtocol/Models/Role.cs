@@ -1,0 +1,8 @@
+namespace HTTPProtocol.Models;
+
+public enum Role
+{
+    Player,
+    Spectator,
+    Operator
+}

@@ -1,0 +1,12 @@
+namespace HTTPProtocol.Models.SteamVR;
+
+public class TrackedDevice
+{
+    public float BatteryValue { get; set; }
+    public string DongleSerialNumber { get; set; }
+    public uint Index { get; set; }
+    public bool IsCharging { get; set; }
+    public bool IsTracked { get; set; }
+    public string SerialNumber { get; set; }
+    public string Type { get; set; }
+}

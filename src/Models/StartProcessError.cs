@@ -1,0 +1,8 @@
+namespace Agent.Models;
+
+public enum StartProcessError
+{
+    None,
+    FileNotFound,
+    Undefined
+}
