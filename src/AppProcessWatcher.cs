@@ -24,10 +24,11 @@ public class AppProcessWatcher : IDisposable
 
     private void Check(object state)
     {
-        var process = Process.GetProcessesByName(_processName).FirstOrDefault();
+        var processes = Process.GetProcessesByName(_processName);
         var wasSeen = Model.ProcessId.HasValue;
-        Model.ProcessId = (uint?)process?.Id;
-        if (wasSeen && process == null) OnProcessStopped?.Invoke(this, EventArgs.Empty);
+        Model.ProcessId = (uint?)processes.FirstOrDefault()?.Id;
+        foreach (var process in processes) process.Dispose();
+        if (wasSeen && !Model.ProcessId.HasValue) OnProcessStopped?.Invoke(this, EventArgs.Empty);
     }
 
     public void Dispose() => _timer.Dispose();

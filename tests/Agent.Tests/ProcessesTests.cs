@@ -21,7 +21,7 @@ public class ProcessesTests
         Assert.True(pd.IsRun);
         Assert.Equal("agtgame", Process.GetProcessById(pd.PID).ProcessName);
         Assert.Same(pd, service.ByName("Game"));
-        var log = Directory.GetFiles(Path.Combine(sandbox.Root, "Talmetia", "Location Control System", "Agent", "Processes")).Single();
+        var log = Directory.GetFiles(sandbox.Root, "*_processes.yaml", SearchOption.AllDirectories).Single();
         Assert.EndsWith(DateTime.Now.ToString("yyyy.MM.dd") + "_processes.yaml", log);
         Assert.Contains(pd.GUID.ToString(), File.ReadAllText(log));
 
