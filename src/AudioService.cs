@@ -176,8 +176,8 @@ public class AudioService
 
                 if (adi is null) return false;
 
-                var result = false;
-                var result2 = false;
+                var result = true;
+                var result2 = true;
 
                 var device = _controller.GetDevice(adi.Id);
 

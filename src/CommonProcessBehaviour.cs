@@ -69,7 +69,7 @@ internal class CommonProcessBehaviour : IProcessBehaviour
                     log.Error("BuildsPaths configuration is missing or empty");
                 }
 
-                foreach (var path in paths)
+                foreach (var path in paths ?? new List<string>())
                 {
                     var combinedPath = Path.Combine(path, pd.Path);
                     fullFilePath = combinedPath;
@@ -89,7 +89,7 @@ internal class CommonProcessBehaviour : IProcessBehaviour
             {
                 throw new FileNotFoundException("File not found: " + pd.Path);
             }
-            var process = new SystemProcess
+            using var process = new SystemProcess
             {
                 StartInfo =
                 {
@@ -119,6 +119,11 @@ internal class CommonProcessBehaviour : IProcessBehaviour
                 if (existing != null)
                 {
                     _registry.Remove(existing);
+                    if (_processWatchers.Remove(existing, out var oldWatcher))
+                    {
+                        oldWatcher.OnProcessStopped -= OnProcessStopped;
+                        oldWatcher.Dispose();
+                    }
                 }
             }
             catch (Exception ex)
@@ -200,6 +205,7 @@ internal class CommonProcessBehaviour : IProcessBehaviour
                 KillProcessAndChildren(childProcess);
                 
                 KillProcessSafe(childProcess);
+                childProcess.Dispose();
             }
 
             KillProcessSafe(process);
@@ -233,10 +239,22 @@ internal class CommonProcessBehaviour : IProcessBehaviour
     {
         try
         {
-            var childProcesses = new ManagementObjectSearcher($"Select * From Win32_Process Where ParentProcessID={process.Id}")
-                .Get()
+            using var searcher = new ManagementObjectSearcher($"Select * From Win32_Process Where ParentProcessID={process.Id}");
+            using var children = searcher.Get();
+            var childProcesses = children
                 .Cast<ManagementObject>()
-                .Select(mo => SystemProcess.GetProcessById(Convert.ToInt32(mo["ProcessID"])))
+                .Select(mo =>
+                {
+                    try
+                    {
+                        return SystemProcess.GetProcessById(Convert.ToInt32(mo["ProcessID"]));
+                    }
+                    catch (ArgumentException)
+                    {
+                        return null;
+                    }
+                })
+                .Where(child => child != null)
                 .ToList();
     
             return childProcesses;
@@ -271,7 +289,7 @@ internal class CommonProcessBehaviour : IProcessBehaviour
             try
             {
                 log.Information($"Getting process by ID {pd.PID}");
-                var process = SystemProcess.GetProcessById(pd.PID);
+                using var process = SystemProcess.GetProcessById(pd.PID);
                 log.Information($"Try to kill process {process.ProcessName} {pd.Name} {pd.Path}");
 
                 KillProcessAndChildren(process);
@@ -344,6 +362,7 @@ internal class CommonProcessBehaviour : IProcessBehaviour
     {
         try
         {
+	        appPath = Path.Combine(buildPath, appPath);
 	        string gameName = Path.GetFileNameWithoutExtension(appPath);
 		
 	        gameName = gameName.Replace("Server", "").Replace("-Win64-Shipping", "").Trim();
@@ -418,6 +437,7 @@ internal class CommonProcessBehaviour : IProcessBehaviour
         var paths = _settingsService.Settings.Item().BuildsPaths;
         var allClients = new List<GameClientInfo>();
         var errors = new List<string>();
+        var readLogs = new HashSet<string>();
 
         // Собираем данные со всех источников
         foreach (var buildPath in paths)
@@ -428,6 +448,7 @@ internal class CommonProcessBehaviour : IProcessBehaviour
                 errors.Add($"Log not found in path: {buildPath}");
                 continue;
             }
+            if (!readLogs.Add(latestLog)) continue;
 
             try
             {

@@ -36,7 +36,8 @@ public class ProcessesService
     public void KillProcessById(int id)
     {
         log.Information($"Kill process {id}");
-        System.Diagnostics.Process.GetProcessById(id).Kill();
+        using var process = System.Diagnostics.Process.GetProcessById(id);
+        process.Kill();
     }
 
     private static StartProcessResult Logged(string action, StartProcessResult result)

@@ -38,7 +38,7 @@ public class LocalVideoSurface
     {
         CloseOpened();
 
-        var proc = new Process();
+        using var proc = new Process();
         proc.StartInfo.FileName = _path;
         proc.StartInfo.Arguments = MPVGetVideoArgs();
         proc.StartInfo.UseShellExecute = true;
@@ -95,6 +95,7 @@ public class LocalVideoSurface
         foreach (var p in processes)
         {
             _processesService.KillProcessById(p.Id);
+            p.Dispose();
         }
     }
 }

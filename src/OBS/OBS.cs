@@ -37,7 +37,7 @@ public class OBS
     public async Task<string> Launch()
     {
         KillCurrentOBS();
-        var proc = new Process();
+        using var proc = new Process();
 
         var param = _settingsService.Settings.Item().ShowNameOnStream
         ? _withNameScene
@@ -86,6 +86,7 @@ public class OBS
         foreach (var p in processes)
         {
             _processesService.KillProcessById(p.Id);
+            p.Dispose();
         }
     }
 }

@@ -33,12 +33,12 @@ public class ProcessLogger
                 sw.WriteLine("");
                 sw.Close();
             }
+            CheckOlderLogs(logPath);
         }
         catch (Exception ex)
         {
             Serilog.Log.Error(ex.Message);
         }
-        CheckOlderLogs(logPath);
     }
 
     public static void CheckOlderLogs(string logpath)

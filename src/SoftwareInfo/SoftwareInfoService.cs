@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -499,7 +500,8 @@ public class SoftwareInfoService : IDisposable
             var directory = Path.GetDirectoryName(currentFilePath);
             var backupFiles = Directory.GetFiles(directory,
                 $"{Path.GetFileNameWithoutExtension(currentFilePath)}_*.json")
-                .OrderByDescending(f => f)
+                .OrderByDescending(f => DateTime.TryParseExact(Path.GetFileNameWithoutExtension(f).Split('_', 2)[1],
+                    "ddMMyyyy_HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var stamp) ? stamp : DateTime.MinValue)
                 .ToList();
 
             if (backupFiles.Any())

@@ -67,14 +67,23 @@ public class ProcessesTests
             "[2024.05.01-18.30.13:000][113]LogGame: | IP 10.0.0.5 | Name Bob | ID bob-7\n" +
             "[2024.05.01-18.30.14:000][114]LogGame: Login clienttype=Spectator id=bob-7\n");
 
-        var result = sandbox.NewProcessesService().GetGameClientInfos(Path.Combine(game, "Binaries", "Win64", "ArenaServer.exe"), "1.0");
+        var settings = sandbox.Settings.Settings.Item();
+        settings.BuildsPaths.Add(Path.Combine(sandbox.Root, "more"));
+        sandbox.Settings.UpdateSettings(settings);
+        var service = sandbox.NewProcessesService();
+        var server = Path.Combine("Arena", "1.0", "WindowsNoEditor", "Arena", "Binaries", "Win64", "ArenaServer.exe");
 
-        Assert.True(result.Success);
-        var client = Assert.Single(result.Result);
-        Assert.Equal("10.0.0.5", client.IP);
-        Assert.Equal(new[] { "bob-7" }, client.IDs);
-        Assert.Equal(new[] { HTTPProtocol.Models.Role.Spectator }, client.Roles);
-        Assert.False(client.Disconnected);
+        foreach (var appPath in new[] { server, Path.Combine(sandbox.Builds, server) })
+        {
+            var result = service.GetGameClientInfos(appPath, "1.0");
+
+            Assert.True(result.Success);
+            var client = Assert.Single(result.Result);
+            Assert.Equal("10.0.0.5", client.IP);
+            Assert.Equal(new[] { "bob-7" }, client.IDs);
+            Assert.Equal(new[] { HTTPProtocol.Models.Role.Spectator }, client.Roles);
+            Assert.False(client.Disconnected);
+        }
     }
 
     private static string Connect(string ip) =>
