@@ -17,13 +17,13 @@ internal class CommonProcessBehaviour : IProcessBehaviour
 {
     private readonly ProcessRegistry _registry;
     private readonly SettingsService _settingsService;
-    private readonly Agent.Modules.SteamVR.SteamVRService _vrService;
+    private readonly SteamVRService _vrService;
     private readonly SteamVRProcessInfo _steamVRProcessInfo;
     private readonly ProcessesService _processesService;
     private readonly Dictionary<ProcessDescriptor, AppProcessWatcher> _processWatchers = new();
     private readonly ILogger log = Log.ForContext<CommonProcessBehaviour>();
 
-    public CommonProcessBehaviour(ProcessRegistry registry, SettingsService settingsService, Agent.Modules.SteamVR.SteamVRService vrService, SteamVRProcessInfo steamVRProcessInfo, ProcessesService processesService)
+    public CommonProcessBehaviour(ProcessRegistry registry, SettingsService settingsService, SteamVRService vrService, SteamVRProcessInfo steamVRProcessInfo, ProcessesService processesService)
     {
         _settingsService = settingsService;
         _registry = registry;
@@ -110,7 +110,6 @@ internal class CommonProcessBehaviour : IProcessBehaviour
             pd.PID = process.Id;
             pd.IsRun = IsRunning(process.Id);
 
-            _ = pd.GUID;
             if (pd.GUID.Equals(Guid.Empty)) pd.GUID = Guid.NewGuid();
             try
             {
@@ -198,8 +197,7 @@ internal class CommonProcessBehaviour : IProcessBehaviour
             log.Information($"{childProcesses.Count} childs found of {process.ProcessName}");
             foreach (var childProcess in childProcesses)
             {
-                if ((long)childProcess.Id ==
-                    (long?)_steamVRProcessInfo.Watcher.Model.ProcessId)
+                if (childProcess.Id == _steamVRProcessInfo.Watcher.Model.ProcessId)
                     continue;
                 
                 KillProcessAndChildren(childProcess);
@@ -326,10 +324,10 @@ internal class CommonProcessBehaviour : IProcessBehaviour
 
     private void OnProcessStopped(object sender, EventArgs e)
     {
-        var appProcessInfo = sender as AppProcessWatcher;
-        if (appProcessInfo?.Model?.ExePath != null)
+        var watcher = sender as AppProcessWatcher;
+        if (watcher?.Model?.ExePath != null)
         {
-            var pd = _processWatchers.FirstOrDefault(pair => pair.Value == appProcessInfo).Key;
+            var pd = _processWatchers.FirstOrDefault(pair => pair.Value == watcher).Key;
             if (pd != null)
             {
                 try
