@@ -1,15 +1,11 @@
 using System.Globalization;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.IO.Compression;
 using System.Security.Cryptography;
 using Agent.Models;
 using Agent.Modules.Settings;
 using Agent.Modules.SteamVR;
-using Newtonsoft.Json.Linq;
 using Valve.VR;
-using Valve.VR.Model;
 using HTTPProtocol.Models.Settings;
 using Agent.Modules.VirtualDesktop;
 using Agent.Modules.bHaptics;
@@ -25,14 +21,14 @@ public class SoftwareInfoService : IDisposable
 {
     private readonly ProcessesService _processesService;
     private readonly SettingsService _settingService;
-    private readonly Valve.VR.OpenVrApi _openVrApi;
+    private readonly OpenVrApi _openVrApi;
     private readonly SteamVRProcessInfo _steamVRProcessInfo;
 
     private readonly Serilog.ILogger log = Serilog.Log.ForContext(typeof(SoftwareInfoService));
 
     private readonly string _manifestName = "Manifest.json";
 
-    public SoftwareInfoService(ProcessesService processesService, SettingsService settingService, Valve.VR.OpenVrApi openVrApi, SteamVRProcessInfo steamVRProcessInfo)
+    public SoftwareInfoService(ProcessesService processesService, SettingsService settingService, OpenVrApi openVrApi, SteamVRProcessInfo steamVRProcessInfo)
     {
         _processesService = processesService;
         _settingService = settingService;
@@ -144,18 +140,18 @@ public class SoftwareInfoService : IDisposable
         {
             try
             {
-                var con = IOPath.Combine(pathItem, path, version, _manifestName);
+                var manifestPath = IOPath.Combine(pathItem, path, version, _manifestName);
                 // Combining a caller-supplied relative path can climb out of the root with "..",
                 // or replace it entirely when the path is absolute; such candidates are skipped
                 // rather than read.
-                if (!IsInsideBase(pathItem, con))
+                if (!IsInsideBase(pathItem, manifestPath))
                 {
-                    log.Warning($"Manifest path is outside of build path {pathItem}: {con}");
+                    log.Warning($"Manifest path is outside of build path {pathItem}: {manifestPath}");
                     continue;
                 }
-                if (File.Exists(con))
+                if (File.Exists(manifestPath))
                 {
-                    return File.ReadAllText(con);
+                    return File.ReadAllText(manifestPath);
                 }
             }
             catch (Exception e)
@@ -186,11 +182,11 @@ public class SoftwareInfoService : IDisposable
                     continue;
                 }
 
-                var dirs = Directory.GetDirectories(path);
-                foreach (var dir in dirs)
+                var gameDirs = Directory.GetDirectories(path);
+                foreach (var gameDir in gameDirs)
                 {
-                    var dirss = Directory.GetDirectories(dir);
-                    foreach (var buildDir in dirss)
+                    var buildDirs = Directory.GetDirectories(gameDir);
+                    foreach (var buildDir in buildDirs)
                     {
                         var configPath = IOPath.Combine(buildDir, _manifestName);
                         log.Information($"Checking manifest: {configPath}");
@@ -206,16 +202,16 @@ public class SoftwareInfoService : IDisposable
                             // The version folder name is injected into an empty version field,
                             // e.g. folder "1.4.2" turns "BuildVersion": "" into "BuildVersion":
                             // "1.4.2".
-                            var numbersOnly = new DirectoryInfo(buildDir).Name;
+                            var version = new DirectoryInfo(buildDir).Name;
                             // Only the exact spacing "Key": "" is matched; a manifest formatted
                             // differently keeps its empty value unchanged.
                             if (!manifestContent.Contains("BuildVersion"))
                             {
-                                manifestContent = manifestContent.Replace("\"Version\": \"\"", "\"Version\": \"" + numbersOnly + "\"");
+                                manifestContent = manifestContent.Replace("\"Version\": \"\"", "\"Version\": \"" + version + "\"");
                             }
                             else
                             {
-                                manifestContent = manifestContent.Replace("\"BuildVersion\": \"\"", "\"BuildVersion\": \"" + numbersOnly + "\"");
+                                manifestContent = manifestContent.Replace("\"BuildVersion\": \"\"", "\"BuildVersion\": \"" + version + "\"");
                             }
                             manifests.Add(manifestContent);
                         }
@@ -343,11 +339,10 @@ public class SoftwareInfoService : IDisposable
         log.Information(path);
         try
         {
-            var s = File.ReadAllText(path);
             // The hash covers trimmed text encoded as ASCII, so leading and trailing whitespace
             // changes and non-ASCII characters (each read as '?') do not alter it; it is not a
             // hash of the raw file bytes.
-            string text = s.Trim();
+            string text = File.ReadAllText(path).Trim();
             using (MD5 md5 = MD5.Create())
             {
                 byte[] inputBytes = System.Text.Encoding.ASCII.GetBytes(text);
@@ -412,7 +407,7 @@ public class SoftwareInfoService : IDisposable
         }
     }
 
-    public bool UploadManifest(HTTPProtocol.Models.Settings.ManifestInfo manifestInfo)
+    public bool UploadManifest(ManifestInfo manifestInfo)
     {
         var paths = _settingService.Settings.Item().BuildsPaths;
         var successCount = 0;
