@@ -1,11 +1,5 @@
 using Serilog;
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net.Http;
 using System.Text.RegularExpressions;
-using static Agent.Modules.LogParser.GameLogParser;
 
 namespace Agent.Modules.LogParser;
 
@@ -40,8 +34,8 @@ public class GameLogParser
             return new List<HTTPProtocol.Models.GameClientInfo>();
         }
 
-        var connecteMatches = ipRegex.Matches(logContent);
-        foreach (Match match in connecteMatches)
+        var connectMatches = ipRegex.Matches(logContent);
+        foreach (Match match in connectMatches)
         {
             var ip = match.Groups[1].Value;
 
