@@ -1,15 +1,12 @@
 using System.Diagnostics;
 using Agent.Modules.Settings;
-using Newtonsoft.Json.Linq;
-using HTTPProtocol.Models.Config;
-using System.Reflection.Metadata.Ecma335;
 
 namespace Agent.Modules.OBS;
 
 public class OBS
 {
     private readonly Serilog.ILogger log = Serilog.Log.ForContext(typeof(OBS));
-    private readonly Agent.Modules.Settings.SettingsService _settingsService;
+    private readonly SettingsService _settingsService;
     private readonly ProcessesService _processesService;
     private int _procid;
     private string _path;
@@ -39,13 +36,13 @@ public class OBS
         KillCurrentOBS();
         using var proc = new Process();
 
-        var param = _settingsService.Settings.Item().ShowNameOnStream
+        var sceneName = _settingsService.Settings.Item().ShowNameOnStream
         ? _withNameScene
         : _withoutNameScene;
 
         // Quotes are stripped from the scene name so it cannot break out of the quoted --scene
         // argument.
-        var args = _args + $" --scene \"{param?.Replace("\"", "")}\"";
+        var args = _args + $" --scene \"{sceneName?.Replace("\"", "")}\"";
         try
         {
             proc.StartInfo.WorkingDirectory = _path;
