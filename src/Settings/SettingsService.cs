@@ -1,7 +1,5 @@
-using System.IO;
 using Agent.Dto;
 using HTTPProtocol.Models.Config;
-using HTTPProtocol.Models.Settings;
 
 namespace Agent.Modules.Settings;
 
@@ -13,7 +11,7 @@ public class SettingsService
 {
     private string _configRoot;
     private List<string> _buildsRoot;
-    private bool _isUpating = false;
+    private bool _isUpdating = false;
     private int _programPort;
     private string _devconRoot;
     private readonly Serilog.ILogger log = Serilog.Log.ForContext(typeof(ProcessRegistry));
@@ -138,20 +136,20 @@ public class SettingsService
     /// </summary>
     internal void UpdateSettings(AgentSettings settings)
     {
-        if (_isUpating) return;
+        if (_isUpdating) return;
         try
         {
-            _isUpating = true;
+            _isUpdating = true;
             Settings.Update(settings);
         }
         finally
         {
-            _isUpating = false;
+            _isUpdating = false;
         }
     }
 
 
-    public bool SaveTalmetiaGlobalSettings(HTTPProtocol.Models.Config.TalmetiaGlobalSettings talmetiaGlobalSettings)
+    public bool SaveTalmetiaGlobalSettings(TalmetiaGlobalSettings talmetiaGlobalSettings)
     {
         var path = Settings.Item().TalmetiaGlobalSettingsPath;
 
