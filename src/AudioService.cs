@@ -176,8 +176,8 @@ public class AudioService
 
                 if (adi is null) return false;
 
-                var result = true;
-                var result2 = true;
+                var muteResult = true;
+                var defaultResult = true;
 
                 var device = _controller.GetDevice(adi.Id);
 
@@ -186,15 +186,15 @@ public class AudioService
 
                 if ((ushort)device.Volume != adi.Volume) device.Volume = adi.Volume;
 
-                if (device.IsMuted != adi.IsMuted) result = device.MuteAsync(adi.IsMuted).Result;
+                if (device.IsMuted != adi.IsMuted) muteResult = device.MuteAsync(adi.IsMuted).Result;
 
 
                 if ((adi.IsDefaultDevice && !device.IsDefaultDevice) & isPlayback)
-                    result2 = SetDevice(device, adi, isPlayback);
+                    defaultResult = SetDevice(device, adi, isPlayback);
                 else if (adi.IsDefaultDevice && !device.IsDefaultDevice && !isPlayback)
-                    result2 = SetDevice(device, adi, isPlayback);
+                    defaultResult = SetDevice(device, adi, isPlayback);
 
-                return result & result2;
+                return muteResult & defaultResult;
             }
             finally
             {
