@@ -203,8 +203,8 @@ internal class CommonProcessBehaviour : IProcessBehaviour
                 KillProcessAndChildren(childProcess);
                 
                 KillProcessSafe(childProcess);
-                childProcess.Dispose();
             }
+            foreach (var childProcess in childProcesses) childProcess.Dispose();
 
             KillProcessSafe(process);
         }
